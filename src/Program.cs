@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Net.Http;
 using System.Reflection;
 using System.Text.Json;
-using DrareRix.SetupContracts;
 
 namespace DrareRix;
 

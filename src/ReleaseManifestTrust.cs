@@ -4,6 +4,39 @@ using System.Text.Json.Serialization;
 namespace DrareRix;
 
 /// <summary>
+/// Signed release description: channels, version, publishing details, allowed source hosts and the
+/// installer (format 1) or package (format 2) entries. Property names are fixed by
+/// JsonPropertyName; release_notes_url, installers and packages may be null.
+/// </summary>
+public sealed record SetupReleaseManifestPayload(
+    [property: JsonPropertyName("distribution_channel")] string DistributionChannel,
+    [property: JsonPropertyName("release_channel")] string ReleaseChannel,
+    [property: JsonPropertyName("product_version")] string ProductVersion,
+    [property: JsonPropertyName("build_revision")] int BuildRevision,
+    [property: JsonPropertyName("commit_identity")] string CommitIdentity,
+    [property: JsonPropertyName("summary")] string Summary,
+    [property: JsonPropertyName("release_notes_url")] string? ReleaseNotesUrl,
+    [property: JsonPropertyName("published_at_utc")] string PublishedAtUtc,
+    [property: JsonPropertyName("minimum_setup_version")] string MinimumSetupVersion,
+    [property: JsonPropertyName("source_hosts")] IReadOnlyList<string> SourceHosts,
+    [property: JsonPropertyName("installers")] IReadOnlyList<SetupReleaseManifestInstallerPayload>? Installers,
+    [property: JsonPropertyName("packages")] IReadOnlyList<SetupReleaseManifestPackagePayload>? Packages
+);
+
+/// <summary>
+/// One MSI installer entry per platform in a format 1 release manifest.
+/// </summary>
+public sealed record SetupReleaseManifestInstallerPayload(
+    [property: JsonPropertyName("platform_id")] string PlatformId,
+    [property: JsonPropertyName("display_name")] string DisplayName,
+    [property: JsonPropertyName("file_name")] string FileName,
+    [property: JsonPropertyName("download_url")] string DownloadUrl,
+    [property: JsonPropertyName("sha256")] string Sha256,
+    [property: JsonPropertyName("size_bytes")] long SizeBytes,
+    [property: JsonPropertyName("publisher_policy")] SetupPublisherVerificationPolicy PublisherPolicy
+);
+
+/// <summary>
 /// One package entry per platform in the release manifest. Property names are fixed by
 /// JsonPropertyName, so renaming a C# member leaves the JSON contract unchanged, but changing a
 /// string breaks existing manifests.

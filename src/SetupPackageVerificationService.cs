@@ -99,7 +99,7 @@ public sealed class SetupPackageVerificationService
             ?? throw new InvalidOperationException("The packaged release metadata is empty or invalid.");
     }
 
-    private SetupPackageInstallManifestDocument DeserializeInstallManifest(ZipArchiveEntry entry)
+    internal static SetupPackageInstallManifestDocument DeserializeInstallManifest(ZipArchiveEntry entry)
     {
         using var stream = entry.Open();
         return JsonSerializer.Deserialize<SetupPackageInstallManifestDocument>(stream)
