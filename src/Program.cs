@@ -83,7 +83,7 @@ internal static class Program
         var releaseNotesUrl = GetOption(options, "release-notes-url");
         // The default is the current UTC time at millisecond precision with a literal Z suffix.
         var publishedAtUtc = GetOption(options, "published-at-utc") ??
-                             DateTimeOffset.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'");
+                             DateTimeOffset.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", System.Globalization.CultureInfo.InvariantCulture);
         var minimumSetupVersion = GetRequiredOption(options, "minimum-setup-version");
         var allowedSourceHosts = GetMany(options, "source-host");
         var platformId = GetOption(options, "platform-id") ?? "windows-x64";
@@ -249,7 +249,7 @@ internal static class Program
         options.TryGetValue(key, out var values) ? values.Where(static value => !string.IsNullOrWhiteSpace(value)).ToArray() : [];
 
     private static bool HasFlag(Dictionary<string, List<string>> options, string key) =>
-        string.Equals(GetOption(options, key), "true", StringComparison.OrdinalIgnoreCase);
+        options.ContainsKey(key);
 
     private static string ResolveManifestSource(Dictionary<string, List<string>> options)
     {

@@ -38,8 +38,10 @@ public static class SetupReleaseManifestSignatureService
         ArgumentNullException.ThrowIfNull(publicKeySubjectPublicKeyInfo);
 
         // Only ES256 is accepted, compared ordinal and case-sensitive. The algorithm field is also
-        // inside the signed content, so it cannot be swapped without breaking the signature.
-        if (!string.Equals(manifest.SignatureAlgorithm, Es256Algorithm, StringComparison.Ordinal))
+        // inside the signed content, so it cannot be swapped without breaking the signature. A
+        // format version with no canonical shape fails the same way.
+        if (!string.Equals(manifest.SignatureAlgorithm, Es256Algorithm, StringComparison.Ordinal) ||
+            manifest.FormatVersion is not (SupportedFormatVersionV1 or SupportedFormatVersionV2))
         {
             return false;
         }
@@ -115,8 +117,8 @@ public static class SetupReleaseManifestSignatureService
     {
         // The format version chooses which canonical shape gets signed. Version 1 covers
         // installers only and version 2 covers packages only, so the other list on the payload is
-        // never part of the signature. Any other version throws InvalidOperationException, which
-        // Verify does not catch.
+        // never part of the signature. Any other version throws InvalidOperationException; Verify
+        // returns false for it first.
         return content.FormatVersion switch
         {
             1 => new CanonicalSetupReleaseManifestSignedContentV1(

@@ -124,6 +124,32 @@ public sealed class ProgramJobTests : SetupTestBase
     }
 
     [Fact]
+    public async Task Uninstall_FollowedByAPlainToken_StillUninstalls()
+    {
+        // LocalApplicationData follows XDG_DATA_HOME off Windows; on Windows this run would remove
+        // a real installation.
+        if (OperatingSystem.IsWindows())
+        {
+            return;
+        }
+
+        var dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Root);
+        try
+        {
+            // Read as a bootstrap run, this would fail on the missing manifest instead.
+            var (exitCode, _, error) = await RunProgramAsync("--uninstall", "now", "--manifest-path", PathOf("missing.json"));
+
+            Assert.Equal(1, exitCode);
+            Assert.Equal("No Dallario installation was found for the current user.", error.Trim());
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
+        }
+    }
+
+    [Fact]
     public async Task DeferredCleanup_StartedWithTheSchedulersArguments_DeletesBothRoots()
     {
         var installRoot = Directory.CreateDirectory(PathOf("install")).FullName;
