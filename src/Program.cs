@@ -68,7 +68,9 @@ internal static class Program
             ? "drarerix-release.v2"
             : "drarerix-release.v1");
         var formatVersion = GetInt32Option(options, "format-version") ??
-                            (generatedPackageContract ? 2 : 1);
+                            (generatedPackageContract
+                                ? SetupReleaseManifestSignatureService.SupportedFormatVersionV2
+                                : SetupReleaseManifestSignatureService.SupportedFormatVersionV1);
         var signatureAlgorithm = GetOption(options, "signature-algorithm") ??
                                  "ES256";
         var signingKeyId = GetRequiredOption(options, "signing-key-id");

@@ -105,7 +105,7 @@ public sealed class SetupReleaseManifestGenerator
     {
         // Only formats 1 and 2 are tied to a schema string. Any other format number passes this
         // check unchanged.
-        if (request.FormatVersion == 1
+        if (request.FormatVersion == SetupReleaseManifestSignatureService.SupportedFormatVersionV1
             && !string.Equals(
                 request.SchemaVersion,
                 "drarerix-release.v1",
@@ -115,7 +115,7 @@ public sealed class SetupReleaseManifestGenerator
                 $"Setup manifest format version '{request.FormatVersion}' requires schema version 'drarerix-release.v1'.");
         }
 
-        if (request.FormatVersion == 2
+        if (request.FormatVersion == SetupReleaseManifestSignatureService.SupportedFormatVersionV2
             && !string.Equals(
                 request.SchemaVersion,
                 "drarerix-release.v2",
@@ -135,7 +135,7 @@ public sealed class SetupReleaseManifestGenerator
     {
         // Format 2 builds the package list. Every other format, including ones with no schema
         // check, falls through to the v1 installer shape.
-        if (request.FormatVersion == 2)
+        if (request.FormatVersion == SetupReleaseManifestSignatureService.SupportedFormatVersionV2)
         {
             return CreatePackagePayload(
                 request,

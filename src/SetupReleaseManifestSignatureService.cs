@@ -121,7 +121,7 @@ public static class SetupReleaseManifestSignatureService
         // returns false for it first.
         return content.FormatVersion switch
         {
-            1 => new CanonicalSetupReleaseManifestSignedContentV1(
+            SupportedFormatVersionV1 => new CanonicalSetupReleaseManifestSignedContentV1(
                 content.SchemaVersion,
                 content.FormatVersion,
                 content.SignatureAlgorithm,
@@ -149,7 +149,7 @@ public static class SetupReleaseManifestSignatureService
                                 installer.PublisherPolicy.RequiredSimpleName,
                                 installer.PublisherPolicy.AllowedSignerThumbprints.ToArray())))
                         .ToArray())),
-            2 => new CanonicalSetupReleaseManifestSignedContentV2(
+            SupportedFormatVersionV2 => new CanonicalSetupReleaseManifestSignedContentV2(
                 content.SchemaVersion,
                 content.FormatVersion,
                 content.SignatureAlgorithm,

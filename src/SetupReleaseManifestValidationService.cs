@@ -112,14 +112,14 @@ public sealed class SetupReleaseManifestValidationService
         // The null-forgiving operators are backed by the Payload null check above.
         return manifest.FormatVersion switch
         {
-            1 =>
+            SetupReleaseManifestSignatureService.SupportedFormatVersionV1 =>
                 ValidateInstallerManifest(
                     manifest.Payload!,
                     minimumSetupVersion,
                     context.PlatformId,
                     normalizedSourceHosts,
                     context.AllowLocalSources),
-            2 =>
+            SetupReleaseManifestSignatureService.SupportedFormatVersionV2 =>
                 ValidatePackageManifest(
                     manifest.Payload!,
                     minimumSetupVersion,
@@ -314,12 +314,12 @@ public sealed class SetupReleaseManifestValidationService
                     schemaVersion,
                     "drarerix-release.v1",
                     StringComparison.Ordinal)
-                && formatVersion == 1)
+                && formatVersion == SetupReleaseManifestSignatureService.SupportedFormatVersionV1)
             || (string.Equals(
                     schemaVersion,
                     "drarerix-release.v2",
                     StringComparison.Ordinal)
-                && formatVersion == 2);
+                && formatVersion == SetupReleaseManifestSignatureService.SupportedFormatVersionV2);
     }
 
     private static void ValidateFilePayloadCore(
